@@ -18,6 +18,7 @@ namespace Intel.DAL.MasterFrame.Utils
     {
         readonly ILog _logger = LogManager.GetLogger(typeof(MultiWatchableDirectoryModuleCatalog));
         readonly IUnityContainer _container;
+        // Keeps the watchers alive as long as the catalog, which the container holds.
         readonly List<FileSystemWatcher> _watchers = new List<FileSystemWatcher>();
         readonly HashSet<string> _inspectedFiles = new HashSet<string>();
 

@@ -20,8 +20,7 @@ namespace Intel.DAL.MasterFrame.Impl
             XmlConfigurator.Configure(LogManager.CreateRepository("PublicLogging"));
             RemotingConfiguration.Configure(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, false);
 
-            bool created;
-            using (Semaphore quit = new Semaphore(1, 1, "MasterFrame.Quit", out created))
+            using (Semaphore quit = new Semaphore(1, 1, "MasterFrame.Quit"))
             {
                 quit.WaitOne();
                 MasterFrameServer server = new MasterFrameServer();

@@ -49,8 +49,7 @@ namespace Intel.DAL.MasterFrame.Utils
         {
             lock (_sponsorFrom)
             {
-                // Objects with no lease live for ever and are left alone.
-                if (!_sponsorFrom.ContainsKey(obj) && RemotingServices.GetLifetimeService(obj) != null)
+                if (!_sponsorFrom.ContainsKey(obj))
                 {
                     _sponsorFrom.Add(obj, DateTime.UtcNow.AddMilliseconds(_postponeMs));
                 }
@@ -74,6 +73,7 @@ namespace Intel.DAL.MasterFrame.Utils
             {
                 foreach (KeyValuePair<object, DateTime> entry in _sponsorFrom)
                 {
+                    // Objects with no lease, such as the server itself, live for ever and are left alone.
                     ILease lease = (ILease)RemotingServices.GetLifetimeService((MarshalByRefObject)entry.Key);
                     if (entry.Value <= DateTime.UtcNow && lease != null)
                     {

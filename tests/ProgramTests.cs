@@ -37,6 +37,7 @@ namespace Intel.DAL.MasterFrame.Tests
 
                 server.KeepAlive("ProgramTests", false);
                 Assert.Equal(process.Id, server.ServerPid);
+                Assert.Equal("60", ((IReadMasterFrameConfig)server).ReadAppSettings("KeepAliveInSeconds"));
                 Assert.NotNull(server.ServiceRegistry.GetService<IEventBroker>());
                 server.Quit();
 
