@@ -12,7 +12,7 @@ namespace Intel.DAL.MasterFrame.Impl
     /// </summary>
     static class Program
     {
-        public const string ServerUri = "MasterFrameServer.rem";
+        const string ServerUri = "MasterFrameServer.rem";
 
         static int Main()
         {
