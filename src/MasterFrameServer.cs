@@ -295,11 +295,14 @@ namespace Intel.DAL.MasterFrame.Impl
 
             // A client under a debugger may pause for longer than the timeout. The shutdown check
             // is stopped for good, and it is not restarted by later calls.
-            if (clientUnderDebug && _checkAliveTimer != null)
+            lock (_lockingObjectForTimer)
             {
-                _checkAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                _checkAliveTimer.Dispose(); 
-                _checkAliveTimer = null;
+                if (clientUnderDebug && _checkAliveTimer != null)
+                {
+                    _checkAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                    _checkAliveTimer.Dispose(); 
+                    _checkAliveTimer = null;
+                }
             }
         }
 
@@ -348,22 +351,28 @@ namespace Intel.DAL.MasterFrame.Impl
             {
                 // Once a debugger is attached, the check is stopped for good and not restarted
                 // when the debugger detaches.
-                if ((_checkAliveTimer != null) && Debugger.IsAttached)
+                lock (_lockingObjectForTimer)
                 {
-                    _checkAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                    _checkAliveTimer.Dispose();
-                    _checkAliveTimer = null;
+                    if ((_checkAliveTimer != null) && Debugger.IsAttached)
+                    {
+                        _checkAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
+                        _checkAliveTimer.Dispose();
+                        _checkAliveTimer = null;
+                    }
                 }
             }
             else
             {
                 if (_keepAlive)
                 {
-                    if (_checkAliveTimer != null)
+                    lock (_lockingObjectForTimer)
                     {
-                        // Re-arms before the client scan, so slow logging does not delay the next
-                        // check.
-                        _checkAliveTimer.Change(_keepAliveTimeout, Timeout.Infinite);
+                        if (_checkAliveTimer != null)
+                        {
+                            // Re-arms before the client scan, so slow logging does not delay the next
+                            // check.
+                            _checkAliveTimer.Change(_keepAliveTimeout, Timeout.Infinite);
+                        }
                     }
 
                     DiscoverNewAndDiconnectedClients();
@@ -515,27 +524,30 @@ namespace Intel.DAL.MasterFrame.Impl
 
         void ShutdownHostApplication()
         {
-            // Stops the timer first, so no callback re-enters while shutdown decides.
-            if (_checkAliveTimer != null)
+            lock (_lockingObjectForTimer)
             {
-                _checkAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
-            }
-
-            // If a KeepAlive arrived meanwhile, shutdown is abandoned and the timer is re-armed
-            // instead.
-            if (_keepAlive && _checkAliveTimer != null)
-            {
-                _checkAliveTimer.Change(_keepAliveTimeout, Timeout.Infinite);
-            }
-            else
-            {
+                // Stops the timer first, so no callback re-enters while shutdown decides.
                 if (_checkAliveTimer != null)
                 {
-                    _checkAliveTimer.Dispose();
-                    _checkAliveTimer = null;
+                    _checkAliveTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 }
 
-                _SendQuitSignal();
+                // If a KeepAlive arrived meanwhile, shutdown is abandoned and the timer is re-armed
+                // instead.
+                if (_keepAlive && _checkAliveTimer != null)
+                {
+                    _checkAliveTimer.Change(_keepAliveTimeout, Timeout.Infinite);
+                }
+                else
+                {
+                    if (_checkAliveTimer != null)
+                    {
+                        _checkAliveTimer.Dispose();
+                        _checkAliveTimer = null;
+                    }
+
+                    _SendQuitSignal();
+                }
             }
         }
 
@@ -656,6 +668,11 @@ namespace Intel.DAL.MasterFrame.Impl
         /// Synchronization object. Use this instead of (this) Impl object to avoid cross-object deadlocks and improve granularity.
         /// </summary>
         Object _lockingObjectForClientIds = new Object(); // each instance of a class has this object .. yet other could be created/initlized (ctor) at another time.
+
+        /// <summary>
+        /// Guards _checkAliveTimer, which the timer callback and KeepAlive both stop, re-arm and dispose.
+        /// </summary>
+        Object _lockingObjectForTimer = new Object();
         #endregion private members
     } //class
 } //namespace
