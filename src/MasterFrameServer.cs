@@ -154,7 +154,7 @@ namespace Intel.DAL.MasterFrame.Impl
                 }
             }
 
-            //If _HeartBeatPeriod is ZERO, 
+            //If _heartBeatPeriod is ZERO, 
             //then our Master-Frame client termination detection mechanism 
             //(the one based on checking for client-KeepAlive messages)
             //is disabled.
@@ -167,7 +167,7 @@ namespace Intel.DAL.MasterFrame.Impl
             // re-arms it each time.
             if (_heartBeatPeriod != 0)
             {
-                // _KeepAliveTimeout is used only below:
+                // _keepAliveTimeout is used only below:
                 _checkAliveTimer = new Timer(CheckAlive, null, _keepAliveTimeout, Timeout.Infinite);
             }
 
@@ -377,14 +377,13 @@ namespace Intel.DAL.MasterFrame.Impl
 
                     DiscoverNewAndDiconnectedClients();
 
-                    var s = string.Format("ServerId {0} Host pid={1}. CheckAlive() is OK", ServerId, ServerPid);
-                    _logger.Debug(s);
+                    _logger.Debug(string.Format("ServerId {0} Host pid={1}. CheckAlive() is OK", ServerId, ServerPid));
 
                     // Cleared last. A KeepAlive arriving after this point counts toward the next
                     // cycle.
                     _keepAlive = false;
                 }
-                // else: bKeepAlive == false : Means we did not hear from testApp, so just kill the host app ...
+                // else: _keepAlive == false : Means we did not hear from testApp, so just kill the host app ...
                 else
                 {
                     // if remoting is configured by dynamicMethod; So when testApp exits the host app 
